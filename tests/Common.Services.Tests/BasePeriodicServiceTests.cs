@@ -52,6 +52,7 @@ namespace Common.Services.Tests
 		{
 			var service = new TestService(_program) { Interval = TimeSpan.FromMilliseconds(100) }.Start();
 			WaitFor(() => service.Iterations > 1);
+			Assert.True(service.ExecutionThread.IsBackground);
 			service.Dispose();
 			Assert.Equal("TestService: Auto sync", service.ExecutionThread.Name);
 			Assert.Contains("TestService.LastSyncDateTime = ", _output.ToString());
