@@ -8,9 +8,6 @@ using System.IO;
 
 namespace PeriodicServiceExample
 {
-	/// <summary>
-	/// Пример: Enter - запуск, q - выход
-	/// </summary>
 	public class Program : IEnvironment, IApplicationContext, ILogService, ILogger, ISettingsStorage
 	{
 		public string SettingsFolder { get; set; }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using System.Xml.Linq;
@@ -27,7 +28,7 @@ namespace Lib.NetExtension.Serialization
 			{
 				var element = root.Element(property.Name);
 				if (element != null)
-					property.SetValue(obj, Convert.ChangeType(element.Value, property.PropertyType));
+					property.SetValue(obj, Convert.ChangeType(element.Value, property.PropertyType, CultureInfo.InvariantCulture));
 			}
 		}
 
